@@ -89,8 +89,6 @@ namespace Torvoza.Pos
                     // through.
                     if (nCode >= 0 && (wParam == (IntPtr)256 || wParam == (IntPtr)257) && ThreadID == GetCurrentThreadId() && HookStruct.vkCode == (int)Keys.F11)
                     {
-                        // Each F11 event replaces this shared field, so the error text in
-                        // KeyMouseThread may describe a later event than the one that failed.
                         customerhandle = new CustomerHandle { function = f, KeysCode = HookStruct.vkCode, state = wParam == (IntPtr)256 ? KeyMouseState.Down : KeyMouseState.Up };
                         // The handler runs on its own thread so the hook callback returns quickly
                         // and does not stall keyboard input system-wide.
@@ -117,14 +115,14 @@ namespace Torvoza.Pos
 
         private void KeyMouseThread(object obj)
         {
+            CustomerHandle handle = (CustomerHandle)obj;
             try
             {
-                CustomerHandle handle = (CustomerHandle)obj;
                 handle.function.Invoke(handle.KeysCode, handle.state);
             }
             catch (Exception e)
             {
-                MessageBox.Show("捕获" + ((Keys)customerhandle.KeysCode).ToString() + "失败！状态为：" + customerhandle.state.ToString() + "！错误信息为：" + e.ToString());
+                MessageBox.Show("捕获" + ((Keys)handle.KeysCode).ToString() + "失败！状态为：" + handle.state.ToString() + "！错误信息为：" + e.ToString());
             }
         }
         
