@@ -67,6 +67,8 @@ namespace Torvoza.Pos
         public static extern int GetWindowThreadProcessId(IntPtr handle, out int ID);
         [DllImport("Kernel32.dll")]
         public static extern int GetCurrentThreadId();
+        [DllImport("User32.dll")]
+        public static extern IntPtr GetForegroundWindow();
         [DllImport("User32.dll", CharSet = CharSet.Auto)]
         public static extern int CallNextHookEx(int hookhandle, int code, IntPtr wparam, IntPtr lParam);
 
@@ -87,7 +89,7 @@ namespace Torvoza.Pos
                     // 256 and 257 are WM_KEYDOWN and WM_KEYUP; only F11 presses on the thread
                     // given as ThreadID reach the handler, everything else passes straight
                     // through.
-                    if (nCode >= 0 && (wParam == (IntPtr)256 || wParam == (IntPtr)257) && ThreadID == GetCurrentThreadId() && HookStruct.vkCode == (int)Keys.F11)
+                    if (nCode >= 0 && (wParam == (IntPtr)256 || wParam == (IntPtr)257) && ThreadID == GetWindowThreadProcessId(GetForegroundWindow(), out _) && HookStruct.vkCode == (int)Keys.F11)
                     {
                         customerhandle = new CustomerHandle { function = f, KeysCode = HookStruct.vkCode, state = wParam == (IntPtr)256 ? KeyMouseState.Down : KeyMouseState.Up };
                         // The handler runs on its own thread so the hook callback returns quickly

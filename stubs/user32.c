@@ -1,10 +1,10 @@
-/* Stand-in for the parts of user32.dll and kernel32.dll that Torvoza.Pos calls, for running it
-   under Mono off Windows: a chain of low-level keyboard hooks, with keybd_event standing in for
-   the keyboard. */
+/* Stand-in for the parts of user32.dll and kernel32.dll that Torvoza.Pos calls under Mono off
+   Windows: a chain of low-level keyboard hooks, run on a thread of their own, and keybd_event as
+   the keyboard, typing into a window of the calling thread (its handle is the thread id). */
 #define _GNU_SOURCE
+#include <pthread.h>
 #include <stdint.h>
 #include <sys/syscall.h>
-#include <time.h>
 #include <unistd.h>
 
 typedef int (*HookProc)(int nCode, intptr_t wParam, intptr_t lParam);
@@ -13,6 +13,7 @@ typedef struct { int vkCode, scanCode, flags, time, dwExtraInfo; } KeyBoardHookS
 #define MAX_HOOKS 16
 static HookProc procs[MAX_HOOKS]; /* oldest first */
 static int handles[MAX_HOOKS], count, lastHandle;
+static intptr_t foreground;
 
 int GetCurrentThreadId(void)
 {
@@ -27,7 +28,6 @@ int SetWindowsHookEx(int idHook, HookProc lpfn, intptr_t hInstance, int threadId
     return handles[count++] = ++lastHandle;
 }
 
-/* The hook's place in the chain, -1 when it is not there. */
 static int Find(int hook)
 {
     int i = count;
@@ -54,12 +54,28 @@ int CallNextHookEx(int hook, int code, intptr_t wParam, intptr_t lParam)
     return i > 0 ? procs[i - 1](code, wParam, lParam) : 0;
 }
 
+intptr_t GetForegroundWindow(void)
+{
+    return foreground;
+}
+
+int GetWindowThreadProcessId(intptr_t hwnd, int *id)
+{
+    *id = getpid();
+    return (int)hwnd;
+}
+
+static void *Deliver(void *key)
+{
+    procs[count - 1](0, ((KeyBoardHookStruct *)key)->flags ? 257 : 256, (intptr_t)key);
+    return 0;
+}
+
 void keybd_event(uint8_t bVk, uint8_t bScan, uint32_t dwFlags, uintptr_t dwExtraInfo)
 {
-    struct timespec now;
+    pthread_t hookThread;
     KeyBoardHookStruct key = { bVk, bScan, dwFlags & 2 ? 0x80 : 0, 0, (int)dwExtraInfo };
-    clock_gettime(CLOCK_MONOTONIC, &now);
-    key.time = (int)(now.tv_sec * 1000 + now.tv_nsec / 1000000);
-    if (count)
-        procs[count - 1](0, dwFlags & 2 ? 257 : 256, (intptr_t)&key);
+    foreground = GetCurrentThreadId();
+    if (count && !pthread_create(&hookThread, 0, Deliver, &key))
+        pthread_join(hookThread, 0);
 }

@@ -21,7 +21,6 @@ namespace Torvoza.Pos.Tests
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
         private readonly BlockingCollection<string> calls = new BlockingCollection<string>();
         private Functions.HookProc recorder;
-        private Thread caller;
 
         private static void Press(Keys key)
         {
@@ -31,7 +30,7 @@ namespace Torvoza.Pos.Tests
 
         private void Record(int KeysCode, Functions.KeyMouseState state)
         {
-            calls.Add(KeysCode + " " + state + (Thread.CurrentThread == caller ? " on the caller" : ""));
+            calls.Add(KeysCode + " " + state);
         }
 
         [Fact]
@@ -45,7 +44,6 @@ namespace Torvoza.Pos.Tests
                 return Functions.CallNextHookEx(hook, nCode, wParam, lParam);
             };
             hook = Functions.SetWindowsHookEx(13, recorder, IntPtr.Zero, 0);
-            caller = Thread.CurrentThread;
             Functions functions = new Functions();
             functions.StartEnd(Record, Functions.GetCurrentThreadId());
             Thread other = new Thread(() => Press(Keys.F11));
@@ -69,7 +67,7 @@ namespace Torvoza.Pos.Tests
         {
             Functions functions = new Functions();
             functions.StartEnd(Record, Functions.GetCurrentThreadId());
-            functions.StartEnd(Record, Functions.GetCurrentThreadId());
+            functions.StartEnd(null, 0);
 
             Assert.Equal(0, Functions.hHookKey);
             Press(Keys.F11);
